@@ -408,7 +408,7 @@ namespace ActionFilter
                 string api = actionContext.Request.RequestUri.Segments[actionContext.Request.RequestUri.Segments.Count() - 1].ToString().ToLower();
 
                 SqlCommand authCommand = new SqlCommand("select * from IT_M_OauthAccessTokens where AccessToken=@AccessToken", conn);
-                authCommand.Parameters.AddWithValue("@AccessToken", actionContext.Request.Headers.Authorization.Parameter ?? string.Empty);
+                authCommand.Parameters.AddWithValue("@AccessToken", actionContext.Request.Headers.Authorization?.Parameter ?? string.Empty);
                 DataTable authdt = new DataTable();
                 SqlDataAdapter authda = new SqlDataAdapter(authCommand);
                 authda.Fill(authdt);
