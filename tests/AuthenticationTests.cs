@@ -68,10 +68,14 @@ namespace Tests
         {
             Assert.Equal(403, (int)Get(Path, Token("ExpiresUtc=not a date")).StatusCode);
             // passes the token check, but is not in IT_M_OauthAccessTokens
-            Assert.Equal(500, (int)Get(Path, Token("ClientId=none")).StatusCode);
+            var afterAction = Get(Path, Token("ClientId=none"));
+            Assert.Equal(500, (int)afterAction.StatusCode);
+            Assert.Equal("An error has occurred.", Encoding.UTF8.GetString(Body(afterAction)));
             // in IT_M_OauthAccessTokens, but its client has no user
             Sql("insert into IT_M_OauthAccessTokens values (41, '" + Token("ClientId=41", "Scopes=GetPatCCD") + "', 41, 41)");
-            Assert.Equal(500, (int)Get(Path, Token("ClientId=41", "Scopes=GetPatCCD")).StatusCode);
+            var rejection = Get(Path, Token("ClientId=41", "Scopes=GetPatCCD"));
+            Assert.Equal(500, (int)rejection.StatusCode);
+            Assert.Equal("An error has occurred.", Encoding.UTF8.GetString(Body(rejection)));
             Assert.Equal(new[] { "API|E|||At Token Validation", "API|E|||GetClientId", "API|E|41|41|" },
                 Rows("select ModuleName, ErrType, ClientID, UserID, APIName from IT_C_ErrDetail"));
             Assert.All(Rows("select Errdesc from IT_C_ErrDetail"), stackTrace => Assert.Contains("ActionFilter.Authentication", stackTrace));
@@ -89,6 +93,13 @@ namespace Tests
         {
             Assert.Equal("{\"data\":\"rpm\"}", Inflate(CompressionHelper.DeflateByte(Encoding.UTF8.GetBytes("{\"data\":\"rpm\"}"))));
             Assert.Null(CompressionHelper.DeflateByte(null));
+        }
+
+        [Fact]
+        public void ClaimsOfAnEarlierRequestAreNotKept()
+        {
+            Assert.Equal(200, (int)Get(Path, Client(101, "mdom", "GetClientId")).StatusCode);
+            Assert.Equal("Invalid Scope.", Get(Path, Token("Scopes=")).ReasonPhrase);
         }
 
         [Fact]
@@ -126,13 +137,14 @@ namespace Tests
             Assert.Empty(Rows("select * from IT_M_Analytics"));
         }
 
-        // A token as the sign-in stand-in reads it, with claims that pass the token check unless given otherwise.
+        // A token as the sign-in stand-in reads it, with claims that pass the token check unless given otherwise
+        // (a claim given empty is left out).
         private static string Token(params string[] claims)
         {
             var all = new Dictionary<string, string> { { "EnvironmentServer", "localhost" }, { "ExpiresUtc", "12/31/2099 10:00" }, { "Scopes", "GetClientId" }, { "ProductName", "mdom" }, { "ProductClientID", "abc" } };
             foreach (var claim in claims)
                 all[claim.Split('=')[0]] = claim.Split('=')[1];
-            return Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("&", all.Select(c => c.Key + "=" + Uri.EscapeDataString(c.Value)))));
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("&", all.Where(c => c.Value != "").Select(c => c.Key + "=" + Uri.EscapeDataString(c.Value)))));
         }
 
         // A client of a product, its token in IT_M_OauthAccessTokens and its scope, all under the one id.

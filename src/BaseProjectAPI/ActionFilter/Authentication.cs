@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using System.Security.Claims;
 using System.Security.Principal;
@@ -22,13 +23,15 @@ namespace ActionFilter
     public class Authentication : ActionFilterAttribute
     {
 
-        private Stopwatch timePerParse;
+        // Kept with the request: Web API shares one instance of the attribute between concurrent requests.
+        private Stopwatch timePerParse
+        { get { return HttpContext.Current.Items["timePerParse"] as Stopwatch; } set { HttpContext.Current.Items["timePerParse"] = value; } }
 
         public override void OnActionExecuting(HttpActionContext actionContext)
         {
+            timePerParse = Stopwatch.StartNew();
             if (actionContext.ActionDescriptor.ActionName.ToLower() != "getencrid" && actionContext.ActionDescriptor.ActionName.ToLower() != "getdecrid")
             {
-                timePerParse = Stopwatch.StartNew();
                 var nsg = new StringContent("The user might not have the necessary permissions for a resource.");
                 if (actionContext.Request.Headers.Any(x => string.Equals(x.Key.ToLower(), "authorization")))
                 {
@@ -274,7 +277,7 @@ namespace ActionFilter
                 int proid = 0;
 
                 SqlCommand authCommand = new SqlCommand("select * from IT_M_OauthAccessTokens where AccessToken=@AccessToken", conn);
-                authCommand.Parameters.AddWithValue("@AccessToken", actContext.Request.Headers.Authorization.Parameter ?? string.Empty);
+                authCommand.Parameters.AddWithValue("@AccessToken", actContext.Request.Headers.Authorization?.Parameter ?? string.Empty);
                 DataTable authdt = new DataTable();
                 SqlDataAdapter authda = new SqlDataAdapter(authCommand);
                 authda.Fill(authdt);
@@ -360,7 +363,7 @@ namespace ActionFilter
 
                     //For supporting .Net Connection
                     actContext.Response.Content.Headers.Add("Content-encoding", "deflate");
-                    if (APIName == "/api/Common/GetPatCCD")
+                    if (APIName == "GetPatCCD")
                     {
                         actContext.Response.Content.Headers.Add("Content-Type", "application/xml");
                     }
@@ -372,16 +375,19 @@ namespace ActionFilter
             }
             catch (Exception ex)
             {
-                var nsg = new StringContent(ex.Message + " & " + ex.InnerException);
-                actContext.Response.Content = nsg;
-                actContext.Response.StatusCode = HttpStatusCode.InternalServerError;
+                var nsg = new StringContent("An error has occurred.");
+                if (actContext.Response != null)
+                {
+                    actContext.Response.Content = nsg;
+                    actContext.Response.StatusCode = HttpStatusCode.InternalServerError;
+                }
 
                 ErrorLog(ex, UserId, ClientID, APIName);
             }
-            actContext.Response.Headers.Add("Access-Control-Allow-Origin", "*");
+            actContext.Response?.Headers.Add("Access-Control-Allow-Origin", "*");
 
-            actContext.Response.Headers.Add("Access-Control-Allow-Methods", "GET,POST,PATCH,DELETE,PUT,OPTIONS");
-            actContext.Response.Headers.Add("Access-Control-Allow-Headers", "Origin, Content-Type, X-Auth-Token, content-type");
+            actContext.Response?.Headers.Add("Access-Control-Allow-Methods", "GET,POST,PATCH,DELETE,PUT,OPTIONS");
+            actContext.Response?.Headers.Add("Access-Control-Allow-Headers", "Origin, Content-Type, X-Auth-Token, content-type");
 
             base.OnActionExecuted(actContext);
         }
@@ -487,7 +493,7 @@ namespace ActionFilter
             }
             catch (Exception ex)
             {
-                response.Content = new System.Net.Http.StringContent(ex.Message + " & " + ex.InnerException);
+                response.Content = new System.Net.Http.StringContent("An error has occurred.");
                 response.StatusCode = HttpStatusCode.InternalServerError;
                 ErrorLog(ex, UserId, ClientID, "");
                 return response;
@@ -558,39 +564,50 @@ namespace ActionFilter
         }
     }
 
+    // The claims of the current request, kept with it.
     public class Users
     {
+        private static string Get([CallerMemberName] string name = null)
+        {
+            return HttpContext.Current.Items["Users." + name] as string;
+        }
+
+        private static void Set(string value, [CallerMemberName] string name = null)
+        {
+            HttpContext.Current.Items["Users." + name] = value;
+        }
+
         public static string ClientId
-        { get; set; }
+        { get { return Get(); } set { Set(value); } }
         public static string PrisalixUserId
-        { get; set; }
-        public static string ProductName { get; set; }
+        { get { return Get(); } set { Set(value); } }
+        public static string ProductName { get { return Get(); } set { Set(value); } }
 
-        public static string ProductClientID { get; set; }
-        public static string ScopeIds { get; set; }
-        public static string ProductId { get; set; }
+        public static string ProductClientID { get { return Get(); } set { Set(value); } }
+        public static string ScopeIds { get { return Get(); } set { Set(value); } }
+        public static string ProductId { get { return Get(); } set { Set(value); } }
 
-        public static string Expire { get; set; }
+        public static string Expire { get { return Get(); } set { Set(value); } }
 
-        public static string UserData { get; set; }
+        public static string UserData { get { return Get(); } set { Set(value); } }
 
 
-        public static string Environment { get; set; }
+        public static string Environment { get { return Get(); } set { Set(value); } }
 
-        public static string EnvironmentServer { get; set; }
-        public static string ValidRequest { get; set; }
-        public static string Scopes { get; set; }
+        public static string EnvironmentServer { get { return Get(); } set { Set(value); } }
+        public static string ValidRequest { get { return Get(); } set { Set(value); } }
+        public static string Scopes { get { return Get(); } set { Set(value); } }
 
-        public static string UserId { get; set; }
+        public static string UserId { get { return Get(); } set { Set(value); } }
 
-        public static string PrisalixUser { get; set; }
+        public static string PrisalixUser { get { return Get(); } set { Set(value); } }
 
-        public static string UserName { get; set; }
+        public static string UserName { get { return Get(); } set { Set(value); } }
 
-        public static string Grants { get; set; }
-        public static string ClientName { get; set; }
+        public static string Grants { get { return Get(); } set { Set(value); } }
+        public static string ClientName { get { return Get(); } set { Set(value); } }
 
-        public static string ExpiresUtc { get; set; }
+        public static string ExpiresUtc { get { return Get(); } set { Set(value); } }
 
     }
 
