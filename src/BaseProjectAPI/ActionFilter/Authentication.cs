@@ -119,7 +119,7 @@ namespace ActionFilter
                                             actionContext.Response.ReasonPhrase = "Invalid Scope.";
                                             nsg = new StringContent("Invalid Scope.");
                                             actionContext.Response.Content = nsg;
-                                            var response = InsertResposne(actionContext);
+                                            var response = InsertResponse(actionContext);
                                             actionContext.Response = response;
                                             return;
                                         }
@@ -130,7 +130,7 @@ namespace ActionFilter
                                         actionContext.Response.ReasonPhrase = "Invalid Scope.";
                                         nsg = new StringContent("Invalid Scope.");
                                         actionContext.Response.Content = nsg;
-                                        var response = InsertResposne(actionContext);
+                                        var response = InsertResponse(actionContext);
                                         actionContext.Response = response;
                                         return;
                                     }
@@ -159,7 +159,7 @@ namespace ActionFilter
                                                     actionContext.Response.ReasonPhrase = "Invalid product.";
                                                     nsg = new StringContent("Invalid product clientid." + Productclientid);
                                                     actionContext.Response.Content = nsg;
-                                                    var response = InsertResposne(actionContext);
+                                                    var response = InsertResponse(actionContext);
                                                     actionContext.Response = response;
                                                     return;
                                                 }
@@ -170,7 +170,7 @@ namespace ActionFilter
                                                 actionContext.Response.ReasonPhrase = "Invalid product.";
                                                 nsg = new StringContent("Invalid product clientid.");
                                                 actionContext.Response.Content = nsg;
-                                                var response = InsertResposne(actionContext);
+                                                var response = InsertResponse(actionContext);
                                                 actionContext.Response = response;
                                                 return;
                                             }
@@ -183,7 +183,7 @@ namespace ActionFilter
                                     actionContext.Response.ReasonPhrase = "Access Token expired.";
                                     nsg = new StringContent("Access Token expired.");
                                     actionContext.Response.Content = nsg;
-                                    var response = InsertResposne(actionContext);
+                                    var response = InsertResponse(actionContext);
                                     actionContext.Response = response;
                                     return;
 
@@ -196,7 +196,7 @@ namespace ActionFilter
                                 actionContext.Response.ReasonPhrase = " Invalid token for requested environment.";
                                 nsg = new StringContent("The user might not have the necessary permissions for a resource.");
                                 actionContext.Response.Content = nsg;
-                                var response = InsertResposne(actionContext);
+                                var response = InsertResponse(actionContext);
                                 actionContext.Response = response;
                                 return;
                             }
@@ -207,7 +207,7 @@ namespace ActionFilter
                             actionContext.Response.ReasonPhrase = "The user might not have the necessary permissions for a resource.";
                             nsg = new StringContent("The user might not have the necessary permissions for a resource.");
                             actionContext.Response.Content = nsg;
-                            var response = InsertResposne(actionContext);
+                            var response = InsertResponse(actionContext);
                             actionContext.Response = response;
                             return;
                         }
@@ -218,7 +218,7 @@ namespace ActionFilter
                         actionContext.Response.ReasonPhrase = "The user might not have the necessary permissions for a resource.";
                         actionContext.Response.Content = nsg;
                         nsg = new StringContent("The user might not have the necessary permissions for a resource.");
-                        var response = InsertResposne(actionContext);
+                        var response = InsertResponse(actionContext);
                         actionContext.Response = response;
                         ErrorLog(ex, null, null, "At Token Validation");
                     }
@@ -229,7 +229,7 @@ namespace ActionFilter
                     actionContext.Response.ReasonPhrase = "Invalid Authorization Code. ";
                     actionContext.Response.Content = nsg;
                     nsg = new StringContent("Invalid Authorization Code.");
-                    var response = InsertResposne(actionContext);
+                    var response = InsertResponse(actionContext);
                     actionContext.Response = response;
                 }
             }
@@ -392,7 +392,7 @@ namespace ActionFilter
             base.OnActionExecuted(actContext);
         }
 
-        public HttpResponseMessage InsertResposne(HttpActionContext actionContext)
+        public HttpResponseMessage InsertResponse(HttpActionContext actionContext)
         {
             string ClientID = "";
 
