@@ -32,7 +32,7 @@ namespace ActionFilter
             timePerParse = Stopwatch.StartNew();
             if (actionContext.ActionDescriptor.ActionName.ToLower() != "getencrid" && actionContext.ActionDescriptor.ActionName.ToLower() != "getdecrid")
             {
-                var nsg = new StringContent("The user might not have the necessary permissions for a resource.");
+                var msg = new StringContent("The user might not have the necessary permissions for a resource.");
                 if (actionContext.Request.Headers.Any(x => string.Equals(x.Key.ToLower(), "authorization")))
                 {
                     try
@@ -117,8 +117,8 @@ namespace ActionFilter
 
                                             actionContext.Response = actionContext.Request.CreateResponse(HttpStatusCode.Unauthorized, "invalid_request");
                                             actionContext.Response.ReasonPhrase = "Invalid Scope.";
-                                            nsg = new StringContent("Invalid Scope.");
-                                            actionContext.Response.Content = nsg;
+                                            msg = new StringContent("Invalid Scope.");
+                                            actionContext.Response.Content = msg;
                                             var response = InsertResponse(actionContext);
                                             actionContext.Response = response;
                                             return;
@@ -128,8 +128,8 @@ namespace ActionFilter
                                     {
                                         actionContext.Response = actionContext.Request.CreateResponse(HttpStatusCode.Unauthorized, "invalid_request");
                                         actionContext.Response.ReasonPhrase = "Invalid Scope.";
-                                        nsg = new StringContent("Invalid Scope.");
-                                        actionContext.Response.Content = nsg;
+                                        msg = new StringContent("Invalid Scope.");
+                                        actionContext.Response.Content = msg;
                                         var response = InsertResponse(actionContext);
                                         actionContext.Response = response;
                                         return;
@@ -143,10 +143,10 @@ namespace ActionFilter
                                         {
                                             if (Users.ProductClientID != null)
                                             {
-                                                var iporduct = Users.ProductClientID.ToLower().Split(',');
-                                                for (int i = 0; i < iporduct.Count(); i++)
+                                                var iproduct = Users.ProductClientID.ToLower().Split(',');
+                                                for (int i = 0; i < iproduct.Count(); i++)
                                                 {
-                                                    if (Productclientid.ToLower() == iporduct[i].ToLower() || iporduct[i].ToLower() == "all")
+                                                    if (Productclientid.ToLower() == iproduct[i].ToLower() || iproduct[i].ToLower() == "all")
                                                     {
                                                         validproduct = true;
                                                     }
@@ -157,8 +157,8 @@ namespace ActionFilter
                                                 {
                                                     actionContext.Response = actionContext.Request.CreateResponse(HttpStatusCode.Unauthorized, "invalid_request");
                                                     actionContext.Response.ReasonPhrase = "Invalid product.";
-                                                    nsg = new StringContent("Invalid product clientid." + Productclientid);
-                                                    actionContext.Response.Content = nsg;
+                                                    msg = new StringContent("Invalid product clientid." + Productclientid);
+                                                    actionContext.Response.Content = msg;
                                                     var response = InsertResponse(actionContext);
                                                     actionContext.Response = response;
                                                     return;
@@ -168,8 +168,8 @@ namespace ActionFilter
                                             {
                                                 actionContext.Response = actionContext.Request.CreateResponse(HttpStatusCode.Unauthorized, "invalid_request");
                                                 actionContext.Response.ReasonPhrase = "Invalid product.";
-                                                nsg = new StringContent("Invalid product clientid.");
-                                                actionContext.Response.Content = nsg;
+                                                msg = new StringContent("Invalid product clientid.");
+                                                actionContext.Response.Content = msg;
                                                 var response = InsertResponse(actionContext);
                                                 actionContext.Response = response;
                                                 return;
@@ -181,8 +181,8 @@ namespace ActionFilter
                                 {
                                     actionContext.Response = actionContext.Request.CreateResponse(HttpStatusCode.Unauthorized, "Access Token expired.");
                                     actionContext.Response.ReasonPhrase = "Access Token expired.";
-                                    nsg = new StringContent("Access Token expired.");
-                                    actionContext.Response.Content = nsg;
+                                    msg = new StringContent("Access Token expired.");
+                                    actionContext.Response.Content = msg;
                                     var response = InsertResponse(actionContext);
                                     actionContext.Response = response;
                                     return;
@@ -194,8 +194,8 @@ namespace ActionFilter
                             {
                                 actionContext.Response = actionContext.Request.CreateResponse(HttpStatusCode.Unauthorized, "The user might not have the necessary permissions for a resource.");
                                 actionContext.Response.ReasonPhrase = " Invalid token for requested environment.";
-                                nsg = new StringContent("The user might not have the necessary permissions for a resource.");
-                                actionContext.Response.Content = nsg;
+                                msg = new StringContent("The user might not have the necessary permissions for a resource.");
+                                actionContext.Response.Content = msg;
                                 var response = InsertResponse(actionContext);
                                 actionContext.Response = response;
                                 return;
@@ -205,8 +205,8 @@ namespace ActionFilter
                         {
                             actionContext.Response = actionContext.Request.CreateResponse(HttpStatusCode.Forbidden, "The user might not have the necessary permissions for a resource.");
                             actionContext.Response.ReasonPhrase = "The user might not have the necessary permissions for a resource.";
-                            nsg = new StringContent("The user might not have the necessary permissions for a resource.");
-                            actionContext.Response.Content = nsg;
+                            msg = new StringContent("The user might not have the necessary permissions for a resource.");
+                            actionContext.Response.Content = msg;
                             var response = InsertResponse(actionContext);
                             actionContext.Response = response;
                             return;
@@ -216,8 +216,8 @@ namespace ActionFilter
                     {
                         actionContext.Response = actionContext.Request.CreateResponse(HttpStatusCode.Forbidden, "The user might not have the necessary permissions for a resource.");
                         actionContext.Response.ReasonPhrase = "The user might not have the necessary permissions for a resource.";
-                        actionContext.Response.Content = nsg;
-                        nsg = new StringContent("The user might not have the necessary permissions for a resource.");
+                        actionContext.Response.Content = msg;
+                        msg = new StringContent("The user might not have the necessary permissions for a resource.");
                         var response = InsertResponse(actionContext);
                         actionContext.Response = response;
                         ErrorLog(ex, null, null, "At Token Validation");
@@ -227,8 +227,8 @@ namespace ActionFilter
                 {
                     actionContext.Response = actionContext.Request.CreateResponse(HttpStatusCode.Unauthorized, "Invalid Authorization Code.Authorization missing");
                     actionContext.Response.ReasonPhrase = "Invalid Authorization Code. ";
-                    actionContext.Response.Content = nsg;
-                    nsg = new StringContent("Invalid Authorization Code.");
+                    actionContext.Response.Content = msg;
+                    msg = new StringContent("Invalid Authorization Code.");
                     var response = InsertResponse(actionContext);
                     actionContext.Response = response;
                 }
@@ -375,10 +375,10 @@ namespace ActionFilter
             }
             catch (Exception ex)
             {
-                var nsg = new StringContent("An error has occurred.");
+                var msg = new StringContent("An error has occurred.");
                 if (actContext.Response != null)
                 {
-                    actContext.Response.Content = nsg;
+                    actContext.Response.Content = msg;
                     actContext.Response.StatusCode = HttpStatusCode.InternalServerError;
                 }
 
