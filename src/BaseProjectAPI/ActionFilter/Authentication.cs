@@ -24,12 +24,12 @@ namespace ActionFilter
     {
 
         // Kept with the request: Web API shares one instance of the attribute between concurrent requests.
-        private Stopwatch timePerParse
-        { get { return HttpContext.Current.Items["timePerParse"] as Stopwatch; } set { HttpContext.Current.Items["timePerParse"] = value; } }
+        private Stopwatch responseTime
+        { get { return HttpContext.Current.Items["responseTime"] as Stopwatch; } set { HttpContext.Current.Items["responseTime"] = value; } }
 
         public override void OnActionExecuting(HttpActionContext actionContext)
         {
-            timePerParse = Stopwatch.StartNew();
+            responseTime = Stopwatch.StartNew();
             if (actionContext.ActionDescriptor.ActionName.ToLower() != "getencrid" && actionContext.ActionDescriptor.ActionName.ToLower() != "getdecrid")
             {
                 var msg = new StringContent("The user might not have the necessary permissions for a resource.");
@@ -85,13 +85,13 @@ namespace ActionFilter
                                 DateTime dateTime;
                                 bool success = DateTime.TryParseExact(expiresUTC, "MM/dd/yyyy HH:mm",
                                       System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dateTime);
-                                string sAttr = HttpContext.Current.Request.Url.Host;
+                                string host = HttpContext.Current.Request.Url.Host;
                                 string Productclientid = string.Empty;
                                 if (Users.ProductName.ToLower() == "mdom")
                                 {
-                                    if (sAttr == System.Configuration.ConfigurationManager.AppSettings["SandboxAuthServerURL"].ToString() || sAttr == System.Configuration.ConfigurationManager.AppSettings["ProductionAuthServerURL"].ToString())
+                                    if (host == System.Configuration.ConfigurationManager.AppSettings["SandboxAuthServerURL"].ToString() || host == System.Configuration.ConfigurationManager.AppSettings["ProductionAuthServerURL"].ToString())
                                         Productclientid = HttpContext.Current.Request.Url.Segments[4].TrimEnd('/');
-                                    else if (sAttr == "swd1")
+                                    else if (host == "swd1")
                                         Productclientid = HttpContext.Current.Request.Url.Segments[4].TrimEnd('/');
                                     else
                                         Productclientid = HttpContext.Current.Request.Url.Segments[HttpContext.Current.Request.Url.Segments.Count() - 2].TrimEnd('/');
@@ -137,7 +137,7 @@ namespace ActionFilter
 
                                     //Check Product ClientId
                                     bool validproduct = false;
-                                    if (sAttr != "localhost")
+                                    if (host != "localhost")
                                     {
                                         if (Users.ProductName.ToLower() == "mdom")
                                         {
@@ -271,7 +271,7 @@ namespace ActionFilter
                 string connstr = "";
                 connstr = "server=" + ConfigurationManager.AppSettings["AuthFilterServer"] + ";database=" + ConfigurationManager.AppSettings["AuthFilterDB"] + "; User ID=" + ConfigurationManager.AppSettings["AuthFilterUserid"] + "; Password=" + ConfigurationManager.AppSettings["AuthFilterPassword"] + ";";
                 SqlConnection conn = new SqlConnection(connstr);
-                timePerParse.Stop();
+                responseTime.Stop();
 
                 string api = actContext.Request.RequestUri.Segments[actContext.Request.RequestUri.Segments.Count() - 1].ToString().ToLower();
                 int proid = 0;
@@ -335,7 +335,7 @@ namespace ActionFilter
                         cmd.Parameters.AddWithValue("@Environment", Users.Environment ?? string.Empty);
                         cmd.Parameters.AddWithValue("@Status", Convert.ToInt32(actContext.Response.StatusCode).ToString());
                         cmd.Parameters.AddWithValue("@ResponseMessage", data);
-                        cmd.Parameters.AddWithValue("@ResponseTime", timePerParse.Elapsed.TotalSeconds.ToString());
+                        cmd.Parameters.AddWithValue("@ResponseTime", responseTime.Elapsed.TotalSeconds.ToString());
                         cmd.Parameters.AddWithValue("@CreatedBy", authdt.Rows[0]["UserId"].ToString());
                         cmd.Parameters.AddWithValue("@CreatedDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"));
                         cmd.Parameters.AddWithValue("@HttpMethod", HttpContext.Current.Request.HttpMethod);
@@ -354,8 +354,8 @@ namespace ActionFilter
                 if (actContext.Response != null)
                 {
                     //Adding Deflare Compression Code
-                    var context = actContext.Response.Content;
-                    var bytes = context == null ? null : context.ReadAsByteArrayAsync().Result;
+                    var content = actContext.Response.Content;
+                    var bytes = content == null ? null : content.ReadAsByteArrayAsync().Result;
                     var zlibbedContent = bytes == null ? new byte[0] :
                     CompressionHelper.DeflateByte(bytes);
                     actContext.Response.Content = new System.Net.Http.ByteArrayContent(zlibbedContent);
@@ -409,7 +409,7 @@ namespace ActionFilter
 
                 int proid = 0;
                 SqlConnection conn = new SqlConnection(connstr);
-                timePerParse.Stop();
+                responseTime.Stop();
 
                 string api = actionContext.Request.RequestUri.Segments[actionContext.Request.RequestUri.Segments.Count() - 1].ToString().ToLower();
 
@@ -428,7 +428,7 @@ namespace ActionFilter
                     SqlCommand cmd = new SqlCommand(data, conn);
                     cmd.Parameters.AddWithValue("@Environment", Users.Environment ?? string.Empty);
                     cmd.Parameters.AddWithValue("@Status", Convert.ToInt32(HttpStatusCode.BadRequest).ToString());
-                    cmd.Parameters.AddWithValue("@ResponseTime", timePerParse.Elapsed.TotalSeconds.ToString());
+                    cmd.Parameters.AddWithValue("@ResponseTime", responseTime.Elapsed.TotalSeconds.ToString());
                     cmd.Parameters.AddWithValue("@CreatedDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"));
                     cmd.Parameters.AddWithValue("@HttpMethod", HttpContext.Current.Request.HttpMethod);
                     cmd.Parameters.AddWithValue("@RequestURL", HttpContext.Current.Request.Url.AbsoluteUri);
@@ -464,7 +464,7 @@ namespace ActionFilter
                     cmd.Parameters.AddWithValue("@AccessTokenPK", authdt.Rows[0]["Id"].ToString());
                     cmd.Parameters.AddWithValue("@Environment", Users.Environment ?? string.Empty);
                     cmd.Parameters.AddWithValue("@Status", Convert.ToInt32(HttpStatusCode.BadRequest).ToString());
-                    cmd.Parameters.AddWithValue("@ResponseTime", timePerParse.Elapsed.TotalSeconds.ToString());
+                    cmd.Parameters.AddWithValue("@ResponseTime", responseTime.Elapsed.TotalSeconds.ToString());
                     cmd.Parameters.AddWithValue("@CreatedBy", authdt.Rows[0]["UserId"].ToString());
                     cmd.Parameters.AddWithValue("@CreatedDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"));
                     cmd.Parameters.AddWithValue("@HttpMethod", HttpContext.Current.Request.HttpMethod);
@@ -481,7 +481,7 @@ namespace ActionFilter
                 cmds.Parameters.AddWithValue("@Environment", Users.Environment ?? string.Empty);
                 cmds.Parameters.AddWithValue("@Status", Convert.ToInt32(HttpStatusCode.BadRequest).ToString());
                 cmds.Parameters.AddWithValue("@ResponseMessage", actionContext.Response.ReasonPhrase ?? string.Empty);
-                cmds.Parameters.AddWithValue("@ResponseTime", timePerParse.Elapsed.TotalSeconds.ToString());
+                cmds.Parameters.AddWithValue("@ResponseTime", responseTime.Elapsed.TotalSeconds.ToString());
                 cmds.Parameters.AddWithValue("@CreatedBy", authdt.Rows[0]["UserId"].ToString());
                 cmds.Parameters.AddWithValue("@CreatedDate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"));
                 cmds.Parameters.AddWithValue("@HttpMethod", HttpContext.Current.Request.HttpMethod);
@@ -525,13 +525,13 @@ namespace ActionFilter
         {
             try
             {
-                string sAttr = HttpContext.Current.Request.Url.Host;
+                string host = HttpContext.Current.Request.Url.Host;
                 string Productclientid = string.Empty;
-                if (sAttr == System.Configuration.ConfigurationManager.AppSettings["SandboxAuthServerURL"].ToString() || sAttr == System.Configuration.ConfigurationManager.AppSettings["ProductionAuthServerURL"].ToString())
+                if (host == System.Configuration.ConfigurationManager.AppSettings["SandboxAuthServerURL"].ToString() || host == System.Configuration.ConfigurationManager.AppSettings["ProductionAuthServerURL"].ToString())
                 {
                     Productclientid = HttpContext.Current.Request.Url.Segments[4].TrimEnd('/');
                 }
-                else if (sAttr == "swd1")
+                else if (host == "swd1")
                 {
                     Productclientid = HttpContext.Current.Request.Url.Segments[4].TrimEnd('/');
                 }
@@ -549,15 +549,15 @@ namespace ActionFilter
     }
     public class CompressionHelper
     {
-        public static byte[] DeflateByte(byte[] str)
+        public static byte[] DeflateByte(byte[] bytes)
         {
-            if (str == null)
+            if (bytes == null)
                 return null;
             using (var output = new MemoryStream())
             {
                 using (var compressor = new Ionic.Zlib.DeflateStream(output, Ionic.Zlib.CompressionMode.Compress, Ionic.Zlib.CompressionLevel.Level1))
                 {
-                    compressor.Write(str, 0, str.Length);
+                    compressor.Write(bytes, 0, bytes.Length);
                 }
                 return output.ToArray();
             }
