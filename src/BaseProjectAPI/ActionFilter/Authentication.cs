@@ -119,8 +119,7 @@ namespace ActionFilter
                                             actionContext.Response.ReasonPhrase = "Invalid Scope.";
                                             msg = new StringContent("Invalid Scope.");
                                             actionContext.Response.Content = msg;
-                                            var response = InsertResponse(actionContext);
-                                            actionContext.Response = response;
+                                            actionContext.Response = InsertResponse(actionContext);
                                             return;
                                         }
                                     }
@@ -130,8 +129,7 @@ namespace ActionFilter
                                         actionContext.Response.ReasonPhrase = "Invalid Scope.";
                                         msg = new StringContent("Invalid Scope.");
                                         actionContext.Response.Content = msg;
-                                        var response = InsertResponse(actionContext);
-                                        actionContext.Response = response;
+                                        actionContext.Response = InsertResponse(actionContext);
                                         return;
                                     }
 
@@ -159,8 +157,7 @@ namespace ActionFilter
                                                     actionContext.Response.ReasonPhrase = "Invalid product.";
                                                     msg = new StringContent("Invalid product clientid." + Productclientid);
                                                     actionContext.Response.Content = msg;
-                                                    var response = InsertResponse(actionContext);
-                                                    actionContext.Response = response;
+                                                    actionContext.Response = InsertResponse(actionContext);
                                                     return;
                                                 }
                                             }
@@ -170,8 +167,7 @@ namespace ActionFilter
                                                 actionContext.Response.ReasonPhrase = "Invalid product.";
                                                 msg = new StringContent("Invalid product clientid.");
                                                 actionContext.Response.Content = msg;
-                                                var response = InsertResponse(actionContext);
-                                                actionContext.Response = response;
+                                                actionContext.Response = InsertResponse(actionContext);
                                                 return;
                                             }
                                         }
@@ -183,8 +179,7 @@ namespace ActionFilter
                                     actionContext.Response.ReasonPhrase = "Access Token expired.";
                                     msg = new StringContent("Access Token expired.");
                                     actionContext.Response.Content = msg;
-                                    var response = InsertResponse(actionContext);
-                                    actionContext.Response = response;
+                                    actionContext.Response = InsertResponse(actionContext);
                                     return;
 
                                 }
@@ -196,8 +191,7 @@ namespace ActionFilter
                                 actionContext.Response.ReasonPhrase = " Invalid token for requested environment.";
                                 msg = new StringContent("The user might not have the necessary permissions for a resource.");
                                 actionContext.Response.Content = msg;
-                                var response = InsertResponse(actionContext);
-                                actionContext.Response = response;
+                                actionContext.Response = InsertResponse(actionContext);
                                 return;
                             }
                         }
@@ -207,8 +201,7 @@ namespace ActionFilter
                             actionContext.Response.ReasonPhrase = "The user might not have the necessary permissions for a resource.";
                             msg = new StringContent("The user might not have the necessary permissions for a resource.");
                             actionContext.Response.Content = msg;
-                            var response = InsertResponse(actionContext);
-                            actionContext.Response = response;
+                            actionContext.Response = InsertResponse(actionContext);
                             return;
                         }
                     }
@@ -218,8 +211,7 @@ namespace ActionFilter
                         actionContext.Response.ReasonPhrase = "The user might not have the necessary permissions for a resource.";
                         actionContext.Response.Content = msg;
                         msg = new StringContent("The user might not have the necessary permissions for a resource.");
-                        var response = InsertResponse(actionContext);
-                        actionContext.Response = response;
+                        actionContext.Response = InsertResponse(actionContext);
                         ErrorLog(ex, null, null, "At Token Validation");
                     }
                 }
@@ -229,8 +221,7 @@ namespace ActionFilter
                     actionContext.Response.ReasonPhrase = "Invalid Authorization Code. ";
                     actionContext.Response.Content = msg;
                     msg = new StringContent("Invalid Authorization Code.");
-                    var response = InsertResponse(actionContext);
-                    actionContext.Response = response;
+                    actionContext.Response = InsertResponse(actionContext);
                 }
             }
             else
@@ -267,13 +258,13 @@ namespace ActionFilter
                 }
 
                 APIName = actContext.Request.RequestUri.AbsolutePath;
-                APIName = HttpContext.Current.Request.Url.Segments[HttpContext.Current.Request.Url.Segments.Count() - 1].ToString();
+                APIName = HttpContext.Current.Request.Url.Segments[HttpContext.Current.Request.Url.Segments.Count() - 1];
                 string connstr = "";
                 connstr = "server=" + ConfigurationManager.AppSettings["AuthFilterServer"] + ";database=" + ConfigurationManager.AppSettings["AuthFilterDB"] + "; User ID=" + ConfigurationManager.AppSettings["AuthFilterUserid"] + "; Password=" + ConfigurationManager.AppSettings["AuthFilterPassword"] + ";";
                 SqlConnection conn = new SqlConnection(connstr);
                 responseTime.Stop();
 
-                string api = actContext.Request.RequestUri.Segments[actContext.Request.RequestUri.Segments.Count() - 1].ToString().ToLower();
+                string api = actContext.Request.RequestUri.Segments[actContext.Request.RequestUri.Segments.Count() - 1].ToLower();
                 int proid = 0;
 
                 SqlCommand authCommand = new SqlCommand("select * from IT_M_OauthAccessTokens where AccessToken=@AccessToken", conn);
@@ -411,7 +402,7 @@ namespace ActionFilter
                 SqlConnection conn = new SqlConnection(connstr);
                 responseTime.Stop();
 
-                string api = actionContext.Request.RequestUri.Segments[actionContext.Request.RequestUri.Segments.Count() - 1].ToString().ToLower();
+                string api = actionContext.Request.RequestUri.Segments[actionContext.Request.RequestUri.Segments.Count() - 1].ToLower();
 
                 SqlCommand authCommand = new SqlCommand("select * from IT_M_OauthAccessTokens where AccessToken=@AccessToken", conn);
                 authCommand.Parameters.AddWithValue("@AccessToken", actionContext.Request.Headers.Authorization?.Parameter ?? string.Empty);
